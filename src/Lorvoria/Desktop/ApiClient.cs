@@ -9,7 +9,6 @@
  * errors propagate.
  */
 using System.Net.Http.Headers;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -21,7 +20,8 @@ namespace Lorvoria.Desktop;
 /// (proof-of-work challenge, Bearer session), so auth behaves identically.
 internal sealed class ApiClient
 {
-    public const string Server = "https://app.ticketing.example";
+    public static readonly string Server =
+        Environment.GetEnvironmentVariable("QUAVITOR_SERVER") ?? "https://app.ticketing.example";
     private readonly HttpClient _http;
     /// <summary>
     /// Set by LoginAsync and read by AdoptSession to decide whether a completed session is saved to
@@ -51,10 +51,9 @@ internal sealed class ApiClient
 
     public ApiClient()
     {
-        _http = new HttpClient(new SocketsHttpHandler
+        _http = new HttpClient(new HttpClientHandler
         {
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
             UseCookies = false // session travels as Bearer
         })
         {
@@ -155,8 +154,8 @@ internal sealed class ApiClient
         using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
         if (!res.IsSuccessStatusCode) throw new InvalidOperationException($"Download failed ({(int)res.StatusCode}).");
         var part = destination + ".part"; // never leave a half-written file at the target
-        await using (var src = await res.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
-        await using (var dst = File.Create(part))
+        using (var src = await res.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
+        using (var dst = File.Create(part))
             await src.CopyToAsync(dst, cts.Token).ConfigureAwait(false);
         // The target is replaced only after the full copy succeeds, overwriting any existing file.
         File.Move(part, destination, overwrite: true);
@@ -253,7 +252,9 @@ internal sealed class ApiClient
         foreach (var b in hash)
         {
             if (b == 0) { count += 8; continue; }
-            return count + BitOperations.LeadingZeroCount((uint)b) - 24;
+            int lz = 32;
+            for (uint v = b; v != 0; v >>= 1) lz--;
+            return count + lz - 24;
         }
         return count;
     }
