@@ -3,9 +3,10 @@
  * runtime is a Windows browser engine that can't be had here. It renders nothing. Navigate raises
  * NavigationStarting, answers URLs under a resource filter through WebResourceRequested (and the
  * src/href files an HTML answer names), and prints "navigated <uri> <status>". PostWebMessageAsJson
- * prints "posted <json>". Standard input is the page's side: a JSON line raises WebMessageReceived
- * on the UI thread of the latest view that listens, "navigate <url>" navigates as a clicked link
- * does and "newwindow <url>" asks for a new window as window.open does.
+ * prints "posted <json>", and clearing browsing data prints "cleared <kinds>". Standard input is
+ * the page's side: a JSON line raises WebMessageReceived on the UI thread of the latest view that
+ * listens, "navigate <url>" navigates as a clicked link does and "newwindow <url>" asks for a new
+ * window as window.open does.
  */
 using System.Drawing;
 using System.Text.RegularExpressions;
@@ -79,14 +80,12 @@ namespace Microsoft.Web.WebView2.Core
         public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
     }
 
-    /// Holds the view's cookies and DOM storage; the stand-in keeps none, so clearing only counts.
+    /// Holds the view's cookies and DOM storage; the stand-in keeps none and prints what is cleared.
     public class CoreWebView2Profile
     {
-        public CoreWebView2BrowsingDataKinds LastCleared { get; private set; }
-
         public Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds dataKinds)
         {
-            LastCleared = dataKinds;
+            Console.WriteLine("cleared " + dataKinds);
             return Task.CompletedTask;
         }
     }
