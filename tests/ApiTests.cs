@@ -140,4 +140,59 @@ public class ApiTests : IClassFixture<ApiTests.ServerFixture>
         Assert.Equal("note.txt is over 25 MB.", Upload(app, Convert.ToBase64String(new byte[25_000_001]))["error"]!.ToString());
         Assert.Equal("Ticket not found.", Upload(app, "aGk=", ticket: "t404")["error"]!.ToString());
     }
+
+    static JsonObject Notification(string id, string ticket, string body) => new()
+    {
+        ["id"] = id, ["workspace"] = 1, ["ticket_id"] = ticket, ["ticket_number"] = 1043, ["title"] = "VPN drops", ["body"] = body, ["read"] = false
+    };
+
+    /// The X window of a balloon whose text contains this, or "" when none shows within the time.
+    static string Balloon(string text)
+    {
+        var found = "";
+        for (var i = 0; i < 20 && found.Length == 0; i++, Thread.Sleep(found.Length == 0 ? 500 : 0))
+            found = App.Xdotool("search --name \"" + text + "\"").Trim();
+        return found.Split('\n')[0];
+    }
+
+    [Fact]
+    public void ANewNotificationShowsABalloonWhoseClickMarksItReadAndOpensTheTicket()
+    {
+        using var app = SignedIn();
+        Assert.True(app.Op("watch", new JsonObject { ["workspace"] = 1, ["name"] = "Help Desk" })["result"]!.GetValue<bool>());
+        var id = "n" + Guid.NewGuid().ToString("N");
+        _server.Edit(d => d["notifications"]!.AsArray().Add(Notification(id, "t1043", "Reply " + id)));
+        app.Op("watch", new JsonObject { ["workspace"] = 1, ["name"] = "Help Desk" });
+        var unread = _server.Data["notifications"]!.AsArray().Count(n => (int)n!["workspace"]! == 1 && !(bool)n["read"]!);
+        Assert.NotNull(app.WaitFor(l => l == "posted {\"event\":\"notifications\",\"workspace\":1,\"unread\":" + unread + "}"));
+
+        var balloon = Balloon("Reply " + id);
+        Assert.NotEqual("", balloon);
+        App.Xdotool("mousemove --window " + balloon + " 20 20 click 1");
+        Assert.NotNull(app.WaitFor(l => l == "posted {\"event\":\"openTicket\",\"workspace\":1,\"ticket\":\"t1043\"}"));
+        Assert.True(_server.Data["notifications"]!.AsArray().First(n => n!["id"]!.ToString() == id)!["read"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public void SeveralNewNotificationsGiveOneSummaryBalloon()
+    {
+        using var app = SignedIn();
+        app.Op("watch", new JsonObject { ["workspace"] = 1, ["name"] = "Help Desk" });
+        _server.Edit(d =>
+        {
+            d["notifications"]!.AsArray().Add(Notification("n" + Guid.NewGuid().ToString("N"), "t1043", "first"));
+            d["notifications"]!.AsArray().Add(Notification("n" + Guid.NewGuid().ToString("N"), "t1043", "second"));
+        });
+        app.Op("watch", new JsonObject { ["workspace"] = 1, ["name"] = "Help Desk" });
+        Assert.NotEqual("", Balloon("In Help Desk"));
+    }
+
+    [Fact]
+    public void TestNotificationShowsABalloonForTheWatchedWorkspace()
+    {
+        using var app = SignedIn();
+        app.Op("watch", new JsonObject { ["workspace"] = 2, ["name"] = "Facilities" });
+        Assert.True(app.Op("testNotification")["result"]!.GetValue<bool>());
+        Assert.NotEqual("", Balloon("will show up like this"));
+    }
 }
