@@ -197,9 +197,14 @@ namespace Microsoft.Web.WebView2.Core
             {
                 line = line.Trim();
                 if (line.Length == 0) continue;
+                // A line typed before the page listens waits for it, as the page can't post before it loads.
                 CoreWebView2? view;
-                lock (Views) view = Views.LastOrDefault(v => v.WebMessageReceived != null && !v._control.IsDisposed);
-                if (view == null) continue;
+                while (true)
+                {
+                    lock (Views) view = Views.LastOrDefault(v => v.WebMessageReceived != null && !v._control.IsDisposed);
+                    if (view != null) break;
+                    Thread.Sleep(50);
+                }
                 var text = line;
                 if (text.StartsWith("navigate ")) view._control.BeginInvoke(new Action(() => view.Navigate(text.Substring(9).Trim())));
                 else if (text.StartsWith("newwindow ")) view._control.BeginInvoke(new Action(() =>
