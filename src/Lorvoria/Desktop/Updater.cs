@@ -4,6 +4,7 @@
  * available, ready and the last error.
  */
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 
 namespace Lorvoria.Desktop;
@@ -63,6 +64,13 @@ internal sealed class Updater
         return ReadyInstaller = path;
     }
 
-    public static void Launch(string installer, bool relaunch) =>
+    public static void Launch(string installer, bool relaunch)
+    {
+        // Off Windows a downloaded file can't be started until it is marked executable (0755).
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) chmod(installer, 0x1ED);
         Process.Start(new ProcessStartInfo(installer, relaunch ? "/relaunch" : "") { UseShellExecute = true });
+    }
+
+    [DllImport("libc")]
+    static extern int chmod(string path, int mode);
 }
