@@ -57,10 +57,10 @@ internal sealed class ApiClient
             UseCookies = false // session travels as Bearer
         })
         {
-            // 130 seconds is above SendAsync's 125-second clamp, so inside SendAsync the per-call
-            // token is normally the one that expires first.
+            // 190 seconds is above SendAsync's 125-second clamp and UploadAsync's 3-minute budget,
+            // so the per-call token is normally the one that expires first.
             BaseAddress = new Uri(Server),
-            Timeout = TimeSpan.FromSeconds(130)
+            Timeout = TimeSpan.FromSeconds(190)
         };
         _remember = true;
         _http.DefaultRequestHeaders.UserAgent.Add(

@@ -672,7 +672,8 @@ namespace Lorvoria.Desktop
         /// <summary>
         /// Prefers the workspace saved under "workspace", then the first one with access_kind
         /// "owner", then the first listed; returns 0 when none is found or the response is not an
-        /// object. It also sets _watchName from the pick.
+        /// object. It also sets _watchName from the pick, unless a watch op chose a workspace
+        /// meanwhile.
         /// </summary>
         async Task<int> DefaultWorkspace()
         {
@@ -683,7 +684,7 @@ namespace Lorvoria.Desktop
                     ?? ws.FirstOrDefault(w => w["access_kind"]?.ToString() == "owner")
                     ?? ws.FirstOrDefault();
             if (pick == null) return 0;
-            _watchName = pick["name"]?.ToString() ?? "";
+            if (_watchWs <= 0) _watchName = pick["name"]?.ToString() ?? "";
             return pick["id"]?.GetValue<int>() ?? 0;
         }
 
@@ -715,12 +716,13 @@ namespace Lorvoria.Desktop
         void OpenTicketInApp(int ws, string? ticketId)
         {
             // Without a ticket id it only shows the window.
+            var started = _initStarted;
             BringToFrontFromOtherInstance();
             if (string.IsNullOrEmpty(ticketId)) return;
             // The event is posted after 300 ms if initialization had already started, or 2,500 ms
             // if showing the window starts it, giving the page time to load; a post before the
             // view exists is dropped.
-            _ = Task.Delay(_initStarted ? 300 : 2500).ContinueWith(_ => BeginInvoke(() =>
+            _ = Task.Delay(started ? 300 : 2500).ContinueWith(_ => BeginInvoke(() =>
                 Post(new JsonObject { ["event"] = "openTicket", ["workspace"] = ws, ["ticket"] = ticketId })));
         }
 
@@ -732,8 +734,8 @@ namespace Lorvoria.Desktop
             try
             {
                 // The default workspace is resolved lazily and stays watched until a watch op or
-                // sign-out resets it.
-                if (_watchWs <= 0) _watchWs = await DefaultWorkspace();
+                // sign-out resets it; a watch op that lands during the lookup keeps its choice.
+                if (_watchWs <= 0) { var d = await DefaultWorkspace(); if (_watchWs <= 0) _watchWs = d; }
                 var ws = _watchWs;
                 if (ws <= 0) return;
                 var r = await _api.SendAsync("GET", $"/tickets/{ws}/workspace/notifications?unread_only=1", null, 30);
