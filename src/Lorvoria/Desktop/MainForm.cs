@@ -31,7 +31,7 @@ namespace Lorvoria.Desktop
         /// it is handed to the external browser.
         /// </summary>
         static readonly string UiRoot = "https://" + UiHost + "/";
-        readonly Microsoft.Web.WebView2.WinForms.WebView2 _web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Product.DarkBackground };
+        readonly WebView2 _web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Product.DarkBackground };
         readonly ApiClient _api = new ApiClient();
         readonly Updater _updater = new Updater();
         /// <summary>
